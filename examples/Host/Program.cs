@@ -134,7 +134,7 @@ namespace Host
             }
             if (code == "RESPONSE_MPTZ_PARAM_READ")
             {
-                return List<VNP_HPTZ>(data + 4, Marshal.ReadInt32(data), Marshal.SizeOf<VNP_HPTZ>());
+                return " count=" + Marshal.ReadInt32(data) + List<VNP_HPTZ>(data + 4, Marshal.ReadInt32(data), Marshal.SizeOf<VNP_HPTZ>());
             }
             if (code.StartsWith("RESPONSE_RESULT_"))
             {

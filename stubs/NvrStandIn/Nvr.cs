@@ -156,7 +156,7 @@ namespace NvrStandIn
                     new Thread(() => Serve(c)) { IsBackground = true }.Start();
                 }
             }
-            catch (SocketException)
+            catch (Exception ex) when (ex is SocketException || ex is InvalidOperationException)
             {
             }
         }
