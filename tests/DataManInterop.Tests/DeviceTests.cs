@@ -63,7 +63,7 @@ namespace DataManInterop.Tests
             {
                 Environment.SetEnvironmentVariable("DATAMAN_SCAN_ADDRESS", "127.0.0.1");
                 h.Interop.RequestAutoScan(1);
-                Assert.Contains("model_name=NVR-STANDIN ip_addr=127.0.0.1", h.Wait("event IPINSTALLER"));
+                Assert.Contains("model_name=NVR-STANDIN ip_addr=127.0.0.1 mac_addr=00:00:00:00:00:00 port=" + h.Nvr.Port, h.Wait("event IPINSTALLER"));
             }
         }
 
