@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using DataMan.Diagnostics;
@@ -255,7 +254,7 @@ namespace DataMan
                 case ResponseCode.RESPONSE_RESULT_TIME:
                 case ResponseCode.RESPONSE_RESULT_EVENT:
                     {
-                        VNP_BASE_UNIT camera = GetObject(s.ServerGroupID, f.ObjectID);
+                        VNP_BASE_UNIT camera = Find(s, f.ObjectID);
                         VNP_RESULT_TIME result = new VNP_RESULT_TIME
                         {
                             uid = f.ObjectID,
@@ -268,14 +267,14 @@ namespace DataMan
                 case ResponseCode.RESPONSE_START_RECORDING:
                 case ResponseCode.RESPONSE_STOP_RECORDING:
                     {
-                        VNP_BASE_UNIT camera = GetObject(s.ServerGroupID, f.ObjectID);
+                        VNP_BASE_UNIT camera = Find(s, f.ObjectID);
                         if (camera != null && code == ResponseCode.RESPONSE_START_RECORDING) camera.status |= (int)REC_CTRL_STATUS.RUN;
                         if (camera != null && code == ResponseCode.RESPONSE_STOP_RECORDING) camera.status &= ~(int)REC_CTRL_STATUS.RUN;
                     }
                     break;
                 case ResponseCode.RESPONSE_ALARM_OUT_READ:
                     {
-                        VNP_BASE_UNIT alarmOut = GetObject(s.ServerGroupID, f.ObjectID);
+                        VNP_BASE_UNIT alarmOut = Find(s, f.ObjectID);
                         if (alarmOut != null) alarmOut.status = Frame.Struct<VNP_RESULT>(f.Args()).value;
                     }
                     break;
@@ -360,7 +359,11 @@ namespace DataMan
         public VNP_BASE_UNIT GetObject(int serverGroupID, uint objectID)
         {
             Session s;
-            if (!_sessions.TryGetValue(serverGroupID, out s)) return null;
+            return _sessions.TryGetValue(serverGroupID, out s) ? Find(s, objectID) : null;
+        }
+
+        private static VNP_BASE_UNIT Find(Session s, uint objectID)
+        {
             lock (s.Objects)
             {
                 return s.Objects.Find(o => o.uid == objectID);
@@ -455,7 +458,7 @@ namespace DataMan
             byte[] frame;
             if (!_tiles.TryGetValue(tileID, out t) || !(audio ? t.Audio : t.Video).TryDequeue(out frame)) return null;
 
-            GetTimezoneInfo(tileID, ref timezone, ref daylight);
+            GetTimezoneInfo(t.Session.ServerGroupID, t.CameraID, ref timezone, ref daylight);
             return frame;
         }
 
