@@ -241,7 +241,7 @@ namespace NvrStandIn
             Send(c, FrameKind.RESPONSE, code, f.Seq, f.ObjectID, args);
         }
 
-        private static void Fail(Client c, Frame f, ResponseCode code, int value)
+        private static void Result(Client c, Frame f, ResponseCode code, int value)
         {
             Reply(c, f, code, new VNP_RESULT { uid = f.ObjectID, value = value });
         }
@@ -324,16 +324,16 @@ namespace NvrStandIn
                     {
                         if (_searchHolder != null && _searchHolder != c)
                         {
-                            Fail(c, f, ResponseCode.RESPONSE_FAIL, (int)code);
+                            Result(c, f, ResponseCode.RESPONSE_FAIL, (int)code);
                             break;
                         }
                         _searchHolder = c;
-                        Fail(c, f, ResponseCode.RESPONSE_SEARCH_AUTHORITY, 1);
+                        Result(c, f, ResponseCode.RESPONSE_SEARCH_AUTHORITY, 1);
                     }
                     else
                     {
                         if (_searchHolder == c) _searchHolder = null;
-                        Fail(c, f, ResponseCode.RESPONSE_SEARCH_AUTHORITY, 0);
+                        Result(c, f, ResponseCode.RESPONSE_SEARCH_AUTHORITY, 0);
                     }
                     break;
                 case RequestCode.DAY_SEARCH:
@@ -355,7 +355,7 @@ namespace NvrStandIn
                         bool start = code == RequestCode.START_RECORDING;
                         if (!CAMERAS.Contains(f.ObjectID))
                         {
-                            Fail(c, f, ResponseCode.RESPONSE_FAIL, (int)code);
+                            Result(c, f, ResponseCode.RESPONSE_FAIL, (int)code);
                             break;
                         }
                         if (start) _recording.Add(f.ObjectID);
@@ -427,11 +427,11 @@ namespace NvrStandIn
                 case RequestCode.ALARM_OUT_CONTROL:
                     if (!_alarmOuts.ContainsKey(f.ObjectID))
                     {
-                        Fail(c, f, ResponseCode.RESPONSE_FAIL, (int)code);
+                        Result(c, f, ResponseCode.RESPONSE_FAIL, (int)code);
                         break;
                     }
                     _alarmOuts[f.ObjectID] = r.ReadBoolean() ? 1 : 0;
-                    Fail(c, f, ResponseCode.RESPONSE_ALARM_OUT_READ, _alarmOuts[f.ObjectID]);
+                    Result(c, f, ResponseCode.RESPONSE_ALARM_OUT_READ, _alarmOuts[f.ObjectID]);
                     break;
                 case RequestCode.GET_IV_RULE:
                     {
@@ -454,7 +454,7 @@ namespace NvrStandIn
                         ushort type = r.ReadUInt16();
                         ushort status = r.ReadUInt16();
                         _external[f.ObjectID][type] = status;
-                        Fail(c, f, ExternalCodes[type], status);
+                        Result(c, f, ExternalCodes[type], status);
                     }
                     break;
                 case RequestCode.GET_EXTERNAL_CONTROL_INFO:
@@ -465,12 +465,12 @@ namespace NvrStandIn
                         bool state = r.ReadBoolean();
                         if (state && _talkClient != null && (_talkClient != c || _talkCamera != f.ObjectID))
                         {
-                            Fail(c, f, ResponseCode.RESPONSE_ANOTHER_CAMERA_RUNNING, (int)_talkCamera);
+                            Result(c, f, ResponseCode.RESPONSE_ANOTHER_CAMERA_RUNNING, (int)_talkCamera);
                             break;
                         }
                         if (state || (_talkClient == c && _talkCamera == f.ObjectID)) _talkClient = state ? c : null;
                         _talkCamera = f.ObjectID;
-                        Fail(c, f, ResponseCode.RESPONSE_TALK, state ? 1 : 0);
+                        Result(c, f, ResponseCode.RESPONSE_TALK, state ? 1 : 0);
                     }
                     break;
                 case RequestCode.AUDIO_FRAME:
@@ -520,7 +520,7 @@ namespace NvrStandIn
             Playback old;
             if (c.Tiles.Remove(tileID, out old)) old.Closed = true;
             c.Tiles[tileID] = p;
-            Fail(c, f, ResponseCode.RESPONSE_MEDIA_OPEN, tileID);
+            Result(c, f, ResponseCode.RESPONSE_MEDIA_OPEN, tileID);
             new Thread(() => Stream(c, f, p)) { IsBackground = true }.Start();
         }
 
@@ -615,7 +615,7 @@ namespace NvrStandIn
                 case ACT.SAVE:
                     if (memory == null && list.Count >= MAX_MEMORIES)
                     {
-                        Fail(c, f, ResponseCode.RESPONSE_PTZ_MAX, MAX_MEMORIES);
+                        Result(c, f, ResponseCode.RESPONSE_PTZ_MAX, MAX_MEMORIES);
                         return;
                     }
                     if (memory == null) list.Add(memory = new Memory { Entry = new VNP_HPTZ { m_nType = kind, m_nIndex = (uint)index } });
@@ -626,7 +626,7 @@ namespace NvrStandIn
                 case ACT.USE:
                     if (memory == null)
                     {
-                        Fail(c, f, ResponseCode.RESPONSE_PRESET_MOVE_NODATA, index);
+                        Result(c, f, ResponseCode.RESPONSE_PRESET_MOVE_NODATA, index);
                         return;
                     }
                     Array.Copy(memory.Position, ptz, ptz.Length);
