@@ -83,7 +83,8 @@ namespace DataManInterop.Tests
                 byte[] stop = Hptz(_XNS_HPTZ_TYPE.XNSE_PTZ_SWING, 0);
                 h.Interop.Request(1, 103, (uint)_XNS_COMMAND.XNS_CMD_HPTZ_MOVE, stop.Length, stop, 21);
                 h.Wait("RESPONSE_MPTZ_PARAM_READ group=1 seq=21");
-                h.Interop.Request(1, 103, (uint)_XNS_COMMAND.XNS_CMD_HPTZ_DELETE, stop.Length, Hptz(_XNS_HPTZ_TYPE.XNSE_PTZ_SWING, 2), 22);
+                byte[] delete = Hptz(_XNS_HPTZ_TYPE.XNSE_PTZ_SWING, 2);
+                h.Interop.Request(1, 103, (uint)_XNS_COMMAND.XNS_CMD_HPTZ_DELETE, delete.Length, delete, 22);
                 Assert.Contains("count=" + (Nvr.MAX_MEMORIES - 1) + " | m_nType=1 m_nIndex=1 m_sName=b | m_nType=1 m_nIndex=3", h.Wait("seq=22"));
                 h.Interop.Request(1, 103, (uint)_XNS_COMMAND.XNS_CMD_HPTZ_DELETE_ALL, stop.Length, stop, 23);
                 Assert.EndsWith("count=0", h.Wait("RESPONSE_MPTZ_PARAM_READ group=1 seq=23"));
