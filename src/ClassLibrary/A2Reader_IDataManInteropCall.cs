@@ -331,7 +331,7 @@ namespace DataManInterop
             _dataMan.RequestGetPTZPos(serverGroupID, cameraID, seq);
         }
 
-        public void Request(int serverGroupID, uint cameraID, uint xnsCmd, int size, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.U1, SizeParamIndex = 2)] byte[] buf, ushort seq)
+        public void Request(int serverGroupID, uint cameraID, uint xnsCmd, int size, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.U1, SizeParamIndex = 3)] byte[] buf, ushort seq)
         {
             _XNS_COMMAND command = (_XNS_COMMAND)xnsCmd;
 
