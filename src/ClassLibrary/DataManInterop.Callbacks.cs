@@ -28,27 +28,27 @@ namespace DataManInterop
             if (e.EventCode == EventCode.IPINSTALLER)
             {
                 NIW_DATAPACKET_IPINSTALLER d = e.Data as NIW_DATAPACKET_IPINSTALLER;
-                VNP_DEVICE_AUTOSCAN_EVENT vNP_DEVICE_AUTOSCAN_EVENT = new VNP_DEVICE_AUTOSCAN_EVENT();
+                VNP_DEVICE_AUTOSCAN_EVENT scanEvent = new VNP_DEVICE_AUTOSCAN_EVENT();
 
                 int sz = 0;
 
-                sz = d.chName.Length > vNP_DEVICE_AUTOSCAN_EVENT.device_name.Length ? vNP_DEVICE_AUTOSCAN_EVENT.device_name.Length : d.chName.Length;
-                Array.Copy(d.chName, vNP_DEVICE_AUTOSCAN_EVENT.device_name, sz);
+                sz = d.chName.Length > scanEvent.device_name.Length ? scanEvent.device_name.Length : d.chName.Length;
+                Array.Copy(d.chName, scanEvent.device_name, sz);
 
-                sz = d.chModel.Length > vNP_DEVICE_AUTOSCAN_EVENT.model_name.Length ? vNP_DEVICE_AUTOSCAN_EVENT.model_name.Length : d.chModel.Length;
-                Array.Copy(d.chModel, vNP_DEVICE_AUTOSCAN_EVENT.model_name, sz);
+                sz = d.chModel.Length > scanEvent.model_name.Length ? scanEvent.model_name.Length : d.chModel.Length;
+                Array.Copy(d.chModel, scanEvent.model_name, sz);
 
-                sz = d.chIPAddress.Length > vNP_DEVICE_AUTOSCAN_EVENT.ip_addr.Length ? vNP_DEVICE_AUTOSCAN_EVENT.ip_addr.Length : d.chIPAddress.Length;
-                Array.Copy(d.chIPAddress, vNP_DEVICE_AUTOSCAN_EVENT.ip_addr, sz);
+                sz = d.chIPAddress.Length > scanEvent.ip_addr.Length ? scanEvent.ip_addr.Length : d.chIPAddress.Length;
+                Array.Copy(d.chIPAddress, scanEvent.ip_addr, sz);
 
-                sz = d.chMacAddress.Length > vNP_DEVICE_AUTOSCAN_EVENT.mac_addr.Length ? vNP_DEVICE_AUTOSCAN_EVENT.mac_addr.Length : d.chMacAddress.Length;
-                Array.Copy(d.chMacAddress, vNP_DEVICE_AUTOSCAN_EVENT.mac_addr, sz);
+                sz = d.chMacAddress.Length > scanEvent.mac_addr.Length ? scanEvent.mac_addr.Length : d.chMacAddress.Length;
+                Array.Copy(d.chMacAddress, scanEvent.mac_addr, sz);
 
-                vNP_DEVICE_AUTOSCAN_EVENT.port = d.ushDevicePort;
-                vNP_DEVICE_AUTOSCAN_EVENT.http_port = d.ushHttpPort;
+                scanEvent.port = d.ushDevicePort;
+                scanEvent.http_port = d.ushHttpPort;
 
                 byte[] buf = new byte[Marshal.SizeOf(typeof(VNP_DEVICE_AUTOSCAN_EVENT))];
-                ObjectByteArrayConverter.ObjectToByteArray(vNP_DEVICE_AUTOSCAN_EVENT, ref buf);
+                ObjectByteArrayConverter.ObjectToByteArray(scanEvent, ref buf);
 
                 IntPtr ip = Marshal.AllocHGlobal(buf.Length);
                 IntPtr i2 = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(EventParams)));
@@ -323,11 +323,11 @@ namespace DataManInterop
                             int count = 0;
                             foreach (VNP_BASE_UNIT en in d)
                             {
-                                VNP_DISK_INFO xel = en as VNP_DISK_INFO;
+                                VNP_DISK_INFO disk = en as VNP_DISK_INFO;
 
-                                if (xel != null)
+                                if (disk != null)
                                 {
-                                    ObjectByteArrayConverter.ObjectToByteArray(xel, ref buf);
+                                    ObjectByteArrayConverter.ObjectToByteArray(disk, ref buf);
 
                                     Marshal.Copy(buf, 0, mem._objs + Marshal.SizeOf(typeof(VNP_DISK_INFO)) * (count++), Marshal.SizeOf(typeof(VNP_DISK_INFO)));
                                 }
@@ -454,20 +454,20 @@ namespace DataManInterop
                         Int32 numTimeline = resultTime.timeline.Count;
                         byte[] buf = new byte[Marshal.SizeOf(typeof(EX_VNP_RESULT_TIME)) + Marshal.SizeOf(typeof(VNP_TIMELINE)) * numTimeline];
 
-                        byte[] f1 = new byte[Marshal.SizeOf(typeof(EX_VNP_RESULT_TIME))];
+                        byte[] headerBuf = new byte[Marshal.SizeOf(typeof(EX_VNP_RESULT_TIME))];
 
-                        EX_VNP_RESULT_TIME x1 = new EX_VNP_RESULT_TIME();
-                        x1.count = (uint)numTimeline;
+                        EX_VNP_RESULT_TIME header = new EX_VNP_RESULT_TIME();
+                        header.count = (uint)numTimeline;
 
-                        byte[] bt = ObjectByteArrayConverter.StringToByte(resultTime.Object_name);
-                        if (bt.Length < x1.Object_name.Length) Array.Copy(bt, x1.Object_name, bt.Length);
-                        else Array.Copy(bt, x1.Object_name, x1.Object_name.Length);
+                        byte[] nameBytes = ObjectByteArrayConverter.StringToByte(resultTime.Object_name);
+                        if (nameBytes.Length < header.Object_name.Length) Array.Copy(nameBytes, header.Object_name, nameBytes.Length);
+                        else Array.Copy(nameBytes, header.Object_name, header.Object_name.Length);
 
                         VNP_CAMERA camera = (VNP_CAMERA)_dataMan.GetObject(serverGroupID, resultTime.uid);
-                        Array.Copy(camera.oid, x1.Object_ID, camera.oid.Length);
+                        Array.Copy(camera.oid, header.Object_ID, camera.oid.Length);
 
-                        ObjectByteArrayConverter.ObjectToByteArray(x1, ref f1);
-                        Array.Copy(f1, buf, Marshal.SizeOf(typeof(EX_VNP_RESULT_TIME)));
+                        ObjectByteArrayConverter.ObjectToByteArray(header, ref headerBuf);
+                        Array.Copy(headerBuf, buf, Marshal.SizeOf(typeof(EX_VNP_RESULT_TIME)));
 
                         int pos = Marshal.SizeOf(typeof(EX_VNP_RESULT_TIME));
 
@@ -481,9 +481,9 @@ namespace DataManInterop
                             tl.time_end = resultTime.timeline[index].time_end;
                             tl.time_start = resultTime.timeline[index].time_start;
 
-                            byte[] intTemp = new byte[Marshal.SizeOf(typeof(VNP_TIMELINE))];
-                            ObjectByteArrayConverter.ObjectToByteArray(tl, ref intTemp);
-                            Array.Copy(intTemp, 0, buf, pos, intTemp.Length);
+                            byte[] timelineBuf = new byte[Marshal.SizeOf(typeof(VNP_TIMELINE))];
+                            ObjectByteArrayConverter.ObjectToByteArray(tl, ref timelineBuf);
+                            Array.Copy(timelineBuf, 0, buf, pos, timelineBuf.Length);
 
                             pos += Marshal.SizeOf(typeof(VNP_TIMELINE));
                         }
@@ -712,11 +712,11 @@ namespace DataManInterop
                             int count = 0;
                             foreach (VNP_BASE_UNIT en in d)
                             {
-                                VNP_CAMERA xa = en as VNP_CAMERA;
+                                VNP_CAMERA camera = en as VNP_CAMERA;
 
-                                if (xa != null)
+                                if (camera != null)
                                 {
-                                    ObjectByteArrayConverter.ObjectToByteArray(xa, ref buf);
+                                    ObjectByteArrayConverter.ObjectToByteArray(camera, ref buf);
 
                                     Marshal.Copy(buf, 0, mem._objs + Marshal.SizeOf(typeof(VNP_CAMERA)) * (count++), Marshal.SizeOf(typeof(VNP_CAMERA)));
                                 }
@@ -934,12 +934,12 @@ namespace DataManInterop
                                 if (en.type == (Int32)VNPE_OBJECT_TYPE.VNPE_NVR)
                                 {
 
-                                    VNP_NVR xn = en as VNP_NVR;
+                                    VNP_NVR nvr = en as VNP_NVR;
 
-                                    int sz = Marshal.SizeOf(xn);
+                                    int sz = Marshal.SizeOf(nvr);
                                     if (sz > buf.Length) buf = new byte[sz];
 
-                                    ObjectByteArrayConverter.ObjectToByteArray(xn, ref buf);
+                                    ObjectByteArrayConverter.ObjectToByteArray(nvr, ref buf);
 
                                     Marshal.Copy(buf, 0, mem._objs, Marshal.SizeOf(typeof(VNP_NVR)));
                                     mem._count = 1;

@@ -414,17 +414,17 @@ namespace DataManInterop
                     break;
                 case _XNS_COMMAND.XNS_CMD_MANUAL_REC_CONTROL:
                     {
-                        VNP_MANUAL_REC_CONTROL pos = (VNP_MANUAL_REC_CONTROL)ObjectByteArrayConverter.ByteArrayToObject(buf, typeof(VNP_MANUAL_REC_CONTROL));
-                        VNP_CAMERA rc = _dataMan.GetObject(serverGroupID, pos.uid) as VNP_CAMERA;
-                        if (rc != null)
+                        VNP_MANUAL_REC_CONTROL recControl = (VNP_MANUAL_REC_CONTROL)ObjectByteArrayConverter.ByteArrayToObject(buf, typeof(VNP_MANUAL_REC_CONTROL));
+                        VNP_CAMERA camera = _dataMan.GetObject(serverGroupID, recControl.uid) as VNP_CAMERA;
+                        if (camera != null)
                         {
-                            if (((rc.status & (int)REC_CTRL_STATUS.RUN) == 0))
+                            if (((camera.status & (int)REC_CTRL_STATUS.RUN) == 0))
                             {
-                                _dataMan.RequestStartRecording(serverGroupID, pos.uid, seq);
+                                _dataMan.RequestStartRecording(serverGroupID, recControl.uid, seq);
                             }
                             else
                             {
-                                _dataMan.RequestStopRecording(serverGroupID, pos.uid, seq);
+                                _dataMan.RequestStopRecording(serverGroupID, recControl.uid, seq);
                             }
                         }
                     }
