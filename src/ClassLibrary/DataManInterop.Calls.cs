@@ -5,10 +5,8 @@ using DataManInterface;
 using DataMan.Structs;
 using DataMan.InterfaceParams;
 using DataMan.Utility;
-using System.Collections.Concurrent;
 
 using DataMan.Enumerations;
-using System.Runtime.InteropServices.ComTypes;
 namespace DataManInterop
 {
     [ClassInterface(ClassInterfaceType.None)]
@@ -348,8 +346,7 @@ namespace DataManInterop
                         switch (command)
                         {
                             case _XNS_COMMAND.XNS_CMD_HPTZ_MOVE:
-                                bool b = (hptz.m_nType == (int)_XNS_HPTZ_TYPE.XNSE_PTZ_PRESET);
-                                if (b) act = (byte)ACT.USE;
+                                if (hptz.m_nType == (int)_XNS_HPTZ_TYPE.XNSE_PTZ_PRESET) act = (byte)ACT.USE;
                                 else act = (hptz.m_nIndex == 0) ? (byte)ACT.STOP : (byte)ACT.RUN;
                                 break;
                             case _XNS_COMMAND.XNS_CMD_HPTZ_ADD:
