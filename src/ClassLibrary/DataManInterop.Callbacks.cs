@@ -30,9 +30,7 @@ namespace DataManInterop
                 NIW_DATAPACKET_IPINSTALLER d = e.Data as NIW_DATAPACKET_IPINSTALLER;
                 VNP_DEVICE_AUTOSCAN_EVENT scanEvent = new VNP_DEVICE_AUTOSCAN_EVENT();
 
-                int sz = 0;
-
-                sz = d.chName.Length > scanEvent.device_name.Length ? scanEvent.device_name.Length : d.chName.Length;
+                int sz = d.chName.Length > scanEvent.device_name.Length ? scanEvent.device_name.Length : d.chName.Length;
                 Array.Copy(d.chName, scanEvent.device_name, sz);
 
                 sz = d.chModel.Length > scanEvent.model_name.Length ? scanEvent.model_name.Length : d.chModel.Length;
@@ -72,8 +70,7 @@ namespace DataManInterop
                 }
                 catch (Exception ex)
                 {
-                    string exstring = ex.ToString();
-                    NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnEvent]");
+                    NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnEvent]");
                 }
                 finally
                 {
@@ -120,8 +117,7 @@ namespace DataManInterop
                 }
                 catch (Exception ex)
                 {
-                    string exstring = ex.ToString();
-                    NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnEvent]");
+                    NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnEvent]");
 
                 }
                 finally
@@ -173,8 +169,7 @@ namespace DataManInterop
                 }
                 catch (Exception ex)
                 {
-                    string exstring = ex.ToString();
-                    NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnEvent]");
+                    NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnEvent]");
                 }
                 finally
                 {
@@ -227,8 +222,7 @@ namespace DataManInterop
                 }
                 catch (Exception ex)
                 {
-                    string exstring = ex.ToString();
-                    NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnEvent]");
+                    NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnEvent]");
                 }
                 finally
                 {
@@ -243,8 +237,7 @@ namespace DataManInterop
                 IntPtr i2 = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(ResponseParams)));
                 try
                 {                    
-                    object en = e.Data;
-                    Marshal.StructureToPtr(en, ip, false);
+                    Marshal.StructureToPtr(e.Data, ip, false);
                     EventParams _e = new EventParams
                     {
                         _serverGroupID              = serverGroupID,
@@ -259,8 +252,7 @@ namespace DataManInterop
                 }
                 catch (Exception ex)
                 {
-                    string exstring = ex.ToString();
-                    NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnResponse]");
+                    NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnResponse]");
 
                 }
                 finally
@@ -287,8 +279,7 @@ namespace DataManInterop
                 }
                 catch (Exception ex)
                 {
-                    string exstring = ex.ToString();
-                    NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnEvent]");
+                    NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnEvent]");
                 }
                 finally
                 {
@@ -350,8 +341,7 @@ namespace DataManInterop
                         }
                         catch (Exception ex)
                         {
-                            string exstring = ex.ToString();
-                            NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnResponse]");
+                            NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnResponse]");
 
                         }
                         finally
@@ -392,8 +382,7 @@ namespace DataManInterop
                         }
                         catch (Exception ex)
                         {
-                            string exstring = ex.ToString();
-                            NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnResponse]");
+                            NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnResponse]");
 
                         }
                         finally
@@ -432,8 +421,7 @@ namespace DataManInterop
                         }
                         catch (Exception ex)
                         {
-                            string exstring = ex.ToString();
-                            NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnResponse]");
+                            NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnResponse]");
 
                         }
                         finally
@@ -512,8 +500,7 @@ namespace DataManInterop
                         }
                         catch (Exception ex)
                         {
-                            string exstring = ex.ToString();
-                            NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnResponse]");
+                            NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnResponse]");
 
                         }
                         finally
@@ -548,8 +535,7 @@ namespace DataManInterop
                         }
                         catch (Exception ex)
                         {
-                            string exstring = ex.ToString();
-                            NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnResponse]");
+                            NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnResponse]");
 
                         }
                         finally
@@ -592,8 +578,7 @@ namespace DataManInterop
                         }
                         catch (Exception ex)
                         {
-                            string exstring = ex.ToString();
-                            NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnResponse]");
+                            NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnResponse]");
 
                         }
                         finally
@@ -645,8 +630,7 @@ namespace DataManInterop
                         }
                         catch (Exception ex)
                         {
-                            string exstring = ex.ToString();
-                            NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnResponse]");
+                            NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnResponse]");
                         }
                         finally
                         {
@@ -662,8 +646,7 @@ namespace DataManInterop
                         IntPtr i2 = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(ResponseParams)));
                         try
                         {
-                            byte[] dd = e.Data as byte[];
-                            VNP_IV_RULE_INFO d = (VNP_IV_RULE_INFO)ObjectByteArrayConverter.ByteArrayToObject(dd, typeof(VNP_IV_RULE_INFO));
+                            VNP_IV_RULE_INFO d = (VNP_IV_RULE_INFO)ObjectByteArrayConverter.ByteArrayToObject(e.Data as byte[], typeof(VNP_IV_RULE_INFO));
                             Marshal.StructureToPtr(d, ip, false);
 
                             ResponseParams _e = new ResponseParams
@@ -682,8 +665,7 @@ namespace DataManInterop
                         }
                         catch (Exception ex)
                         {
-                            string exstring = ex.ToString();
-                            NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnResponse]");
+                            NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnResponse]");
                         }
                         finally
                         {
@@ -739,8 +721,7 @@ namespace DataManInterop
                         }
                         catch (Exception ex)
                         {
-                            string exstring = ex.ToString();
-                            NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnResponse]");
+                            NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnResponse]");
 
                         }
                         finally
@@ -787,8 +768,7 @@ namespace DataManInterop
                             }
                             catch (Exception ex)
                             {
-                                string exstring = ex.ToString();
-                                NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnResponse]");
+                                NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnResponse]");
 
                             }
                             finally
@@ -803,12 +783,12 @@ namespace DataManInterop
                     {
                         if (e.Data is object[])
                         {
-                            byte[] buf_login = new byte[System.Runtime.InteropServices.Marshal.SizeOf(typeof(VNP_RES_LOGIN))];
-                            object d_login = ((object[])e.Data)[0] as VNP_RES_LOGIN; ;
+                            byte[] buf_login = new byte[Marshal.SizeOf(typeof(VNP_RES_LOGIN))];
+                            object d_login = ((object[])e.Data)[0] as VNP_RES_LOGIN;
                             ObjectByteArrayConverter.ObjectToByteArray(d_login, ref buf_login);
 
-                            byte[] buf_tzone = new byte[System.Runtime.InteropServices.Marshal.SizeOf(typeof(VNP_RES_TIMEZONE_INFO))];
-                            object d_tzone = ((object[])e.Data)[1] as VNP_RES_TIMEZONE_INFO; ;
+                            byte[] buf_tzone = new byte[Marshal.SizeOf(typeof(VNP_RES_TIMEZONE_INFO))];
+                            object d_tzone = ((object[])e.Data)[1] as VNP_RES_TIMEZONE_INFO;
                             ObjectByteArrayConverter.ObjectToByteArray(d_tzone, ref buf_tzone);
 
                             byte[] buf = new byte[Marshal.SizeOf(typeof(VNP_RES_LOGIN)) + Marshal.SizeOf(typeof(VNP_RES_TIMEZONE_INFO))];
@@ -839,8 +819,7 @@ namespace DataManInterop
                             }
                             catch (Exception ex)
                             {
-                                string exstring = ex.ToString();
-                                NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnResponse]");
+                                NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnResponse]");
 
                             }
                             finally
@@ -900,8 +879,7 @@ namespace DataManInterop
                         }
                         catch (Exception ex)
                         {
-                            string exstring = ex.ToString();
-                            NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnResponse]");
+                            NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnResponse]");
 
                         }
                         finally
@@ -964,8 +942,7 @@ namespace DataManInterop
                         }
                         catch (Exception ex)
                         {
-                            string exstring = ex.ToString();
-                            NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnResponse]");
+                            NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnResponse]");
 
                         }
                         finally
@@ -1032,8 +1009,7 @@ namespace DataManInterop
                         }
                         catch (Exception ex)
                         {
-                            string exstring = ex.ToString();
-                            NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnResponse]");
+                            NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnResponse]");
 
                         }
                         finally
@@ -1072,8 +1048,7 @@ namespace DataManInterop
                         }
                         catch (Exception ex)
                         {
-                            string exstring = ex.ToString();
-                            NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnResponse]");
+                            NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnResponse]");
 
                         }
                         finally
@@ -1103,8 +1078,7 @@ namespace DataManInterop
                         }
                         catch (Exception ex)
                         {
-                            string exstring = ex.ToString();
-                            NiwDebug.WriteLine(exstring, "[IDataManAccessImpl.OnResponse]");
+                            NiwDebug.WriteLine(ex.ToString(), "[IDataManAccessImpl.OnResponse]");
 
                         }
                         finally
